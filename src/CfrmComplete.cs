@@ -24,12 +24,13 @@ namespace MacroWin_Setup
 
         /// <summary>
         /// Call before showing the page when installation was aborted. It replaces the success text
-        /// and hides the launch checkbox.
+        /// and hides and clears the launch checkbox, so Finish stores no launch.
         /// </summary>
         public void Cancel()
         {
             lblSubtitle.Text = $"Setup was aborted.\n\nClick Finish to exit Setup.";
             chkLaunchMacroWin.Visible = false;
+            chkLaunchMacroWin.Checked = false;
         }
 
         private void CfrmComplete_Shown(object sender, EventArgs e)

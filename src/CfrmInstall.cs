@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using System.IO;
 using System.Drawing;
@@ -20,6 +21,12 @@ namespace MacroWin_Setup
         /// </summary>
         private bool Cancel;
         private double Current;
+        /// <summary>
+        /// Whether the installation folder was there before this run, as when upgrading. Rollback
+        /// then deletes only the files in Written, the ones this run wrote.
+        /// </summary>
+        private bool Existed;
+        private readonly List<string> Written = new List<string>();
         /// <summary>
         /// Must equal the number of Extract calls in Install, currently 64. Otherwise the bar stops
         /// short of 100, or UpdateProgress sets a value above the bar's maximum of 100 and throws.
@@ -49,6 +56,7 @@ namespace MacroWin_Setup
         {
             await Task.Delay(50);
 
+            Existed = Directory.Exists(InstallationOptions.InstallationDirectory);
             Directory.CreateDirectory(InstallationOptions.InstallationDirectory);
             // Entries below with a subfolder in their name rely on these folders existing before
             // they are written.
@@ -68,7 +76,7 @@ namespace MacroWin_Setup
                 else
                 {
                     // Declining here skips every write below, so the rollback removes only the
-                    // folders just created plus whatever the folder held before.
+                    // folders just created, or nothing from a folder that was already there.
                     Cancel = true;
                 }
             }
@@ -140,7 +148,8 @@ namespace MacroWin_Setup
 
             if (Cancel)
             {
-                // Deletes the whole installation folder, not just the files written in this run.
+                // Deletes the installation folder if this run created it, else just the files
+                // written in this run.
                 Rollback();
                 DialogResult = DialogResult.Cancel;
             }
@@ -209,6 +218,7 @@ namespace MacroWin_Setup
                     try
                     {
                         File.WriteAllBytes(InstallationOptions.InstallationDirectory + @"\" + name, bytes);
+                        Written.Add(name);
                         break;
                     }
                     catch (Exception ex)
@@ -241,6 +251,7 @@ namespace MacroWin_Setup
                     try
                     {
                         File.WriteAllText(InstallationOptions.InstallationDirectory + @"\" + name, text);
+                        Written.Add(name);
                         break;
                     }
                     catch (Exception ex)
@@ -276,6 +287,7 @@ namespace MacroWin_Setup
                         using (var stream = new FileStream(InstallationOptions.InstallationDirectory + @"\" + name, FileMode.Create))
                         {
                             icon.Save(stream);
+                            Written.Add(name);
                             break;
                         }
                     }
@@ -298,7 +310,8 @@ namespace MacroWin_Setup
         }
 
         /// <summary>
-        /// Errors are swallowed, so a folder left partly deleted or locked is not reported.
+        /// Deletes the whole folder only when this run created it, so files that this run did not
+        /// write stay. Errors are swallowed, so a file left undeleted is not reported.
         /// </summary>
         private void Rollback()
         {
@@ -308,7 +321,11 @@ namespace MacroWin_Setup
 
             try
             {
-                Directory.Delete(InstallationOptions.InstallationDirectory, true);
+                if (!Existed)
+                    Directory.Delete(InstallationOptions.InstallationDirectory, true);
+                else
+                    foreach (var name in Written)
+                        File.Delete(InstallationOptions.InstallationDirectory + @"\" + name);
             }
             catch { }
         }

@@ -122,6 +122,7 @@ namespace MacroWin_Setup.Tests
 
             Assert.Equal(DialogResult.Cancel, install.DialogResult);
             Assert.True(aborted);
+            Assert.False(InstallationOptions.LaunchMacroWin);
             Assert.False(Directory.Exists(directory));
         }
 
@@ -150,18 +151,19 @@ namespace MacroWin_Setup.Tests
             Assert.True(answered);
             Assert.False(writtenWhileLocked);
             Assert.Equal(expected == DialogResult.OK, File.Exists(Path.Combine(directory, "Launcher.exe")));
-            Assert.Equal(expected == DialogResult.OK, Directory.Exists(directory));
+            Assert.True(File.Exists(InstallationOptions.ExecutablePath));
         }
 
         [Fact]
-        public void UnwritableFileAsksToRetryAndNoRollsBack()
+        public void UnwritableFileAsksToRetryAndNoRollsBackOnlyWhatWasWritten()
         {
-            Directory.CreateDirectory(Path.Combine(directory, "Launcher.exe"));
+            Directory.CreateDirectory(Path.Combine(directory, "Uninstall.exe"));
             bool asked = false;
 
             Assert.Equal(DialogResult.Cancel, ShowInstall(form => asked |= Press(form, "MessageBoxForm", "No")));
             Assert.True(asked);
-            Assert.False(Directory.Exists(directory));
+            Assert.True(Directory.Exists(Path.Combine(directory, "Uninstall.exe")));
+            Assert.False(File.Exists(Path.Combine(directory, "Launcher.exe")));
         }
 
         [Fact]
