@@ -192,8 +192,7 @@ namespace MacroWin_Setup
         /// </summary>
         private void KillProcess(string processName)
         {
-            Process[] processes = Process.GetProcessesByName(processName);
-            foreach (var process in processes)
+            foreach (var process in Process.GetProcessesByName(processName))
             {
                 try
                 {
