@@ -28,7 +28,7 @@ namespace MacroWin_Setup
         /// </summary>
         public void Cancel()
         {
-            lblSubtitle.Text = $"Setup was aborted.\n\nClick Finish to exit Setup.";
+            lblSubtitle.Text = "Setup was aborted.\n\nClick Finish to exit Setup.";
             chkLaunchMacroWin.Visible = false;
             chkLaunchMacroWin.Checked = false;
         }
